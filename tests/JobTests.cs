@@ -78,18 +78,18 @@ namespace CameraApp.Tests
         public void Preview_ListsTheCamerasAndShowsMovingFramesOfTheFirst()
         {
             var squares = new HashSet<int>();
-            RunWindow(0, form => Steps(form, squares));
+            RunWindow(0, Steps);
             Assert.True(squares.Count > 1, "the preview does not move");
 
-            IEnumerable<object> Steps(MainForm form, HashSet<int> seen)
+            IEnumerable<object> Steps(MainForm form)
             {
                 Assert.Equal(new[] { "Camera Hardware (Device 1)", "Camera Hardware (Device 2)" }, List(form).Items.Cast<object>().Select(i => i.ToString()));
-                while (seen.Count < 2)
+                while (squares.Count < 2)
                 {
                     yield return null;
                     if (Preview(form) == null) continue;
                     Assert.Equal(CameraColour(0), Preview(form).GetPixel(5, 5));
-                    seen.Add(Enumerable.Range(0, 640).First(x => Preview(form).GetPixel(x, 240).ToArgb() == Color.White.ToArgb()));
+                    squares.Add(Enumerable.Range(0, 640).First(x => Preview(form).GetPixel(x, 240).ToArgb() == Color.White.ToArgb()));
                 }
             }
         }
@@ -120,11 +120,7 @@ namespace CameraApp.Tests
             {
                 while (Preview(form) == null) yield return null;
                 Click(form, "Capture Image");
-                Form box;
-                while ((box = MessageBoxOf(form)) == null) yield return null;
-                Assert.Equal("Prompt", box.Text);
-                box.Close();
-                yield return null;
+                foreach (object step in CloseMessageBox(form, "Prompt")) yield return step;
             }
         }
 
@@ -182,11 +178,7 @@ namespace CameraApp.Tests
             IEnumerable<object> Steps(MainForm form)
             {
                 Assert.Equal(new object[] { "No Camera Detected" }, List(form).Items.Cast<object>());
-                Form box;
-                while ((box = MessageBoxOf(form)) == null) yield return null;
-                Assert.Equal("Error", box.Text);
-                box.Close();
-                yield return null;
+                foreach (object step in CloseMessageBox(form, "Error")) yield return step;
             }
         }
 
@@ -282,6 +274,16 @@ namespace CameraApp.Tests
         private static void Click(MainForm form, string text) =>
             form.BeginInvoke((Action)form.Controls.OfType<Panel>().Single().Controls.OfType<Button>().Single(b => b.Text == text).PerformClick);
 
-        private static Form MessageBoxOf(MainForm form) => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form);
+        /// <summary>
+        /// Waits for the message box over the window, checks its caption and closes it.
+        /// </summary>
+        private static IEnumerable<object> CloseMessageBox(MainForm form, string caption)
+        {
+            Form box;
+            while ((box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != form)) == null) yield return null;
+            Assert.Equal(caption, box.Text);
+            box.Close();
+            yield return null;
+        }
     }
 }
