@@ -1,5 +1,6 @@
 // Stand-in for OpenCvSharp's camera capture on machines without DirectShow. It serves STUB_CAMERAS
-// cameras (default 2) at indices 0..N-1; each frame is drawn from its camera's index and a frame count.
+// cameras (default 2) at indices 0..N-1, or at the indices it lists ("0,2"); each frame is drawn from
+// its camera's index and a frame count.
 using System;
 using System.Threading;
 
@@ -19,8 +20,9 @@ namespace OpenCvSharp
         public VideoCapture(int index, VideoCaptureAPIs apiPreference)
         {
             _index = index;
-            if (!int.TryParse(Environment.GetEnvironmentVariable("STUB_CAMERAS"), out int cameras)) cameras = 2;
-            _opened = index >= 0 && index < cameras;
+            string setting = Environment.GetEnvironmentVariable("STUB_CAMERAS") ?? "";
+            if (setting.Contains(",")) _opened = Array.IndexOf(setting.Split(','), index.ToString()) >= 0;
+            else _opened = index >= 0 && index < (int.TryParse(setting, out int cameras) ? cameras : 2);
         }
 
         public bool IsOpened() => _opened;
