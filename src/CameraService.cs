@@ -34,6 +34,7 @@ namespace CameraApp
             if (IsOpened) return true;
 
             // 重载构造方法支持自定义设备索引和底层视图驱动
+            _capture?.Dispose();
             _capture = new VideoCapture(CameraIndex, VideoCaptureAPIs.DSHOW);
             return _capture.IsOpened();
         }
@@ -57,8 +58,9 @@ namespace CameraApp
         public Mat CaptureFrame()
         {
             if (!IsOpened && !OpenCamera()) return null;
-            // This can reopen the camera on its own. After CloseCamera, _frame is null, so reading
-            // needs ChangeCamera first.
+            // This can reopen the camera on its own, and then needs a new Mat, since CloseCamera
+            // disposed and nulled the previous one.
+            if (_frame == null) _frame = new Mat();
             _capture.Read(_frame);
             // The returned Mat is the shared buffer that the next read overwrites. Callers must
             // not dispose it, and should copy it to keep it.

@@ -118,6 +118,11 @@ namespace CameraApp.Tests
 
             IEnumerable<object> Steps(MainForm form)
             {
+            using (var camera = new CameraService(0))
+            {
+                camera.CloseCamera();
+                Assert.True(camera.SaveSnapshot(photo), "no capture after the camera was closed");
+            }
                 while (Preview(form) == null) yield return null;
                 Click(form, "Capture Image");
                 foreach (object step in CloseMessageBox(form, "Prompt")) yield return step;
