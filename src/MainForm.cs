@@ -89,11 +89,15 @@ namespace CameraApp
             // 执行极速适配
             DetectAvailableCameras();
 
-            // A saved index past the end of the detected list falls back to the first entry. The
+            // A saved index that was not detected falls back to the first entry and its device. The
             // handler is attached only after this, so this selection does not restart the camera.
-            if (_cameraIndex >= 0 && _cameraIndex < comboBox1.Items.Count)
-                comboBox1.SelectedIndex = _cameraIndex;
-            else comboBox1.SelectedIndex = 0;
+            if (_validCameraIndices.Contains(_cameraIndex))
+                comboBox1.SelectedIndex = _validCameraIndices.IndexOf(_cameraIndex);
+            else
+            {
+                comboBox1.SelectedIndex = 0;
+                if (_validCameraIndices.Count > 0) _cameraIndex = _validCameraIndices[0];
+            }
 
             comboBox1.SelectedIndexChanged += comboBox1_SelectedIndexChanged;
 
@@ -242,8 +246,8 @@ namespace CameraApp
 
             if (_cts != null) _cts.Cancel();
 
-            // 直接从下拉框的下标提取对应的索引
-            _cameraIndex = comboBox1.SelectedIndex;
+            // 从下拉框的下标取出对应的物理索引
+            _cameraIndex = _validCameraIndices[comboBox1.SelectedIndex];
 
             _cameraService.ChangeCamera(_cameraIndex);
             StartCameraStream();
@@ -392,6 +396,7 @@ namespace CameraApp
             }
 
             // 3. [数据融合区] 将硬件名称与探测成功的索引按顺序配对
+            _validCameraIndices = validPhysicalIndices;
             if (validPhysicalIndices.Count > 0)
             {
                 for (int j = 0; j < validPhysicalIndices.Count; j++)

@@ -94,16 +94,19 @@ namespace CameraApp.Tests
             }
         }
 
-        [Fact]
-        public void SwitchCamera_RestartsThePreviewOnThatCamera()
+        [Theory]
+        [InlineData("2", 1)]
+        [InlineData("0,2", 2)] // the second entry is device 3 when device 2 is missing
+        public void SwitchCamera_RestartsThePreviewOnThatCamera(string cameras, int device)
         {
+            Environment.SetEnvironmentVariable("STUB_CAMERAS", cameras);
             RunWindow(0, Steps);
 
             IEnumerable<object> Steps(MainForm form)
             {
                 while (Preview(form) == null) yield return null;
                 List(form).SelectedIndex = 1;
-                while (Preview(form).GetPixel(5, 5) != CameraColour(1)) yield return null;
+                while (Preview(form).GetPixel(5, 5) != CameraColour(device)) yield return null;
             }
         }
 
@@ -115,14 +118,14 @@ namespace CameraApp.Tests
             using (var saved = new Bitmap(photo))
                 Assert.Equal(new Size(640, 480), saved.Size);
             Assert.Contains("Capture video image successfully, path: " + photo, File.ReadAllText(Path.Combine(_dir, "cameraapp.log")));
-
-            IEnumerable<object> Steps(MainForm form)
-            {
             using (var camera = new CameraService(0))
             {
                 camera.CloseCamera();
                 Assert.True(camera.SaveSnapshot(photo), "no capture after the camera was closed");
             }
+
+            IEnumerable<object> Steps(MainForm form)
+            {
                 while (Preview(form) == null) yield return null;
                 Click(form, "Capture Image");
                 foreach (object step in CloseMessageBox(form, "Prompt")) yield return step;
@@ -157,17 +160,22 @@ namespace CameraApp.Tests
             }
         }
 
-        [Fact]
-        public void SelectionMode_PreviewsTheGivenCameraAndOkWritesItsIndexFile()
+        [Theory]
+        [InlineData("2", 1, 1)]
+        [InlineData("0,2", 2, 2)] // device 3 is the second entry when device 2 is missing
+        [InlineData("2", 4, 0)] // a camera that is not detected falls back to the first
+        public void SelectionMode_PreviewsTheGivenCameraAndOkWritesItsIndexFile(string cameras, int cameraIndex, int device)
         {
-            RunWindow(1, Steps);
-            Assert.Equal("2 : Camera Hardware (Device 2)", File.ReadAllText(Path.Combine(_dir, "index.txt")));
+            Environment.SetEnvironmentVariable("STUB_CAMERAS", cameras);
+            string entry = $"Camera Hardware (Device {device + 1})";
+            RunWindow(cameraIndex, Steps);
+            Assert.Equal($"{device + 1} : {entry}", File.ReadAllText(Path.Combine(_dir, "index.txt")));
 
             IEnumerable<object> Steps(MainForm form)
             {
-                Assert.Equal("Camera Hardware (Device 2)", List(form).SelectedItem);
+                Assert.Equal(entry, List(form).SelectedItem);
                 while (Preview(form) == null) yield return null;
-                Assert.Equal(CameraColour(1), Preview(form).GetPixel(5, 5));
+                Assert.Equal(CameraColour(device), Preview(form).GetPixel(5, 5));
                 Click(form, "OK");
                 while (true) yield return null;
             }
