@@ -112,7 +112,7 @@ namespace CameraApp
             }
         }
 
-        private static string LogFilePath = "cameraapp.log";
+        private static string LogFilePath = DefaultFileName;
         /// <summary>
         /// 10 * 1024 * 1024 = 10485760 bytes. When the file grows past this, it is truncated to
         /// empty rather than rotated.
