@@ -376,7 +376,7 @@ namespace CameraApp
             {
                 try
                 {
-                    var cap = new OpenCvSharp.VideoCapture(i, OpenCvSharp.VideoCaptureAPIs.DSHOW);
+                    var cap = new VideoCapture(i, VideoCaptureAPIs.DSHOW);
                     if (cap.IsOpened())
                     {
                         validPhysicalIndices.Add(i);
