@@ -416,7 +416,7 @@ namespace CameraApp
             }
         }
 
-        private void DetectAvailableCameras3()
+        private void DetectAvailableCamerasByWmi()
         {
             comboBox1.Items.Clear();
 
