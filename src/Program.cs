@@ -57,20 +57,20 @@ namespace CameraApp
 
     static class Program
     {
-        // [中文描述]程序输出照片保存路径
+        // 程序输出照片保存路径
         private static string photoPath = "webcam_test_capture.jpg";
         /// <summary>
         /// This is relative to the working directory unless the "s" mode passes a path for it.
         /// </summary>
         private static string indexSavePath = "cameraIndex.txt";
 
-        // [中文描述]指定的摄像头索引 (默认0)
+        // 指定的摄像头索引 (默认0)
         private static int cameraIndex = 0;
         
-        // [中文描述]是否启动为无界面静默拍照模式
+        // 是否启动为无界面静默拍照模式
         private static bool hiddenMode = false;
 
-        // [中文描述]无界面模式下摄像头热机采集延迟时间(毫秒），请合理配置
+        // 无界面模式下摄像头热机采集延迟时间(毫秒），请合理配置
         private static int webcamSleep = 3000;
 
         [STAThread]
@@ -81,17 +81,17 @@ namespace CameraApp
             Application.EnableVisualStyles();
             Application.SetCompatibleTextRenderingDefault(false);
 
-            // [中文描述] 1. 解析命令行参数
+            // 1. 解析命令行参数
             ParseArguments();
 
-            // [中文描述] 2. 初始化本地日志记录器 (存放在照片路径的上上级目录中)
+            // 2. 初始化本地日志记录器 (存放在照片路径的上上级目录中)
             SimpleFileLogger.Initialize(logPath);
             // The logger is initialized before this, so in the hidden mode these lines land next
             // to the photo's grandparent directory.
             SimpleFileLogger.Log("Webcam App started(CV)...");
             SimpleFileLogger.Log("parameters: " + string.Join(", ", args));
 
-            // [中文描述] 3. 执行业务分支
+            // 3. 执行业务分支
             if (hiddenMode)
             {
                 ExecuteSilentCapture();
@@ -103,7 +103,7 @@ namespace CameraApp
         }
 
         /// <summary>
-        /// [中文描述] 参数解析逻辑
+        /// 参数解析逻辑
         /// </summary>
         private static void ParseArguments()
         {
@@ -148,11 +148,11 @@ namespace CameraApp
         private static string logPath = "";
 
         /// <summary>
-        /// [中文描述] 执行静默后台抓取逻辑
+        /// 执行静默后台抓取逻辑
         /// </summary>
         private static void ExecuteSilentCapture()
         {
-            // [中文描述] 静默抓拍模式
+            // 静默抓拍模式
             SimpleFileLogger.Log("CaptureAndExit, capture video image automatically, photoPath: " + photoPath);
 
             // Dispose closes the capture even when opening fails. If the camera does not open,
